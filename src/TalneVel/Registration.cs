@@ -1,0 +1,3 @@
+namespace TalneVel;
+
+public readonly record struct RegistrationResult(bool Success, string ErrorCode);
