@@ -50,7 +50,7 @@ static class LauncherWindowLayout
     internal static void Apply(Form form, Size design, bool center, bool compact = false)
     {
         var area = Screen.FromControl(form).WorkingArea;
-        var size = Fit(area.Size, form.DeviceDpi, design, compact: compact);
+        var size = Fit(area.Size, form.Dpi(), design, compact: compact);
         form.MinimumSize = Size.Empty;
         form.ClientSize = size;
         var x = center ? area.Left + (area.Width-form.Width)/2 : form.Left;
@@ -72,7 +72,7 @@ public sealed class LoginAttemptState<T> : IDisposable
     private bool Wait(WaitHandle stage, TimeSpan timeout) { var index = WaitHandle.WaitAny([failure, stage], timeout); lock (gate) if (error != null) throw new InvalidOperationException(error); return index != WaitHandle.WaitTimeout; }
     public void Dispose() { lock (gate) { if (disposed) return; disposed = true; connected.Dispose(); crypto.Dispose(); session.Dispose(); failure.Dispose(); } }
 }
-enum DiagnosticOperation { Acceleration, SaveLogin, AutoLogin, UpdateCheck, GameUpdate, GameScan, ClientFiles, PhysicalFolder, OfficialClient, FailureReport, CdnIntegrity, ClientExit }
+enum DiagnosticOperation { Acceleration, SaveLogin, AutoLogin, UpdateCheck, GameUpdate, GameScan, ClientFiles, PhysicalFolder, OfficialClient, FailureReport, CdnIntegrity, ClientExit, Login, LoginLimit, ClientMissing, LoginValidation, ClientIntegrity, LoginConnect, LoginCrypto, LoginSession, ClientStart, SaveSettings, ClientUpdate, SaveReport, OpenWebsite }
 sealed record DiagnosticEvent(DateTimeOffset At, DiagnosticOperation Operation, string? ExceptionType, int? HResult, int? ExitCode);
 /// Stores exception class names and HRESULT codes, never login names,
 /// passwords, session values or local paths.

@@ -12,33 +12,11 @@ using MiniLauncher.Helper;
 namespace TalneVel;
 
 public readonly record struct UpdateProgress(
-    int FileIndex,
-    int FileCount,
-    string File,
+    int Current,
+    int Total,
+    string Message,
     double Fraction,
-    string Stage,
-    long Bytes = 0,
-    long Size = 0,
+    string FileName,
+    long FileBytes = 0,
+    long FileSize = 0,
     double BytesPerSecond = 0);
-
-internal sealed class DownloadInterruptedException : IOException
-{
-    public DownloadInterruptedException(string message, Exception? innerException = null)
-        : base(message, innerException)
-    {
-    }
-}
-
-internal sealed class LauncherFileCache
-{
-    public int SchemaVersion { get; set; } = 1;
-    public Dictionary<string, LauncherFileCacheEntry> Files { get; set; } =
-        new(StringComparer.OrdinalIgnoreCase);
-}
-
-internal sealed class LauncherFileCacheEntry
-{
-    public long Size { get; set; }
-    public long LastWriteUtcTicks { get; set; }
-    public string Sha256 { get; set; } = "";
-}

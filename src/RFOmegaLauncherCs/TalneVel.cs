@@ -224,7 +224,7 @@ public sealed class LauncherUpdater
         response.EnsureSuccessStatusCode();
         if (response.Content.Headers.ContentLength > MaxManifestBytes)
             throw new InvalidOperationException("Update manifest is too large.");
-        await using var remote = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var remote = await response.Content.ReadAsStreamAsync(cancellationToken);
         using var local = new MemoryStream();
         byte[] buffer = new byte[64 * 1024];
         while (true)
@@ -258,7 +258,7 @@ public sealed class LauncherUpdater
         if (response.Content.Headers.ContentLength > MaxManifestSignatureBytes)
             throw new InvalidOperationException(
                 "Update manifest signature is too large.");
-        await using var remote = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var remote = await response.Content.ReadAsStreamAsync(cancellationToken);
         using var local = new MemoryStream();
         byte[] buffer = new byte[4096];
         while (true)
@@ -339,10 +339,10 @@ public sealed class LauncherUpdater
 
             long downloaded = existingLength;
             downloadProgress?.Invoke(downloaded, file.Size);
-            await using (var remote = await response.Content.ReadAsStreamAsync(cancellationToken))
+            using (var remote = await response.Content.ReadAsStreamAsync(cancellationToken))
             {
                 var fileOptions = FileOptions.SequentialScan | FileOptions.Asynchronous;
-                await using var local = new FileStream(
+                using var local = new FileStream(
                     tempPath, resume ? FileMode.Append : FileMode.Create,
                     FileAccess.Write, FileShare.None,
                     CopyBufferBytes, fileOptions);
@@ -489,7 +489,7 @@ public sealed class LauncherUpdater
         Action<long, long>? progress)
     {
         var fileOptions = FileOptions.SequentialScan | FileOptions.Asynchronous;
-        await using var stream = new FileStream(
+        using var stream = new FileStream(
             path, FileMode.Open, FileAccess.Read, FileShare.Read,
             CopyBufferBytes, fileOptions);
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
@@ -535,7 +535,7 @@ public sealed class LauncherUpdater
             if (!File.Exists(cachePath))
                 return new LauncherFileCache();
 
-            await using var stream = File.OpenRead(cachePath);
+            using var stream = File.OpenRead(cachePath);
             return await JsonSerializer.DeserializeAsync<LauncherFileCache>(stream, cancellationToken: cancellationToken)
                    ?? new LauncherFileCache();
         }
@@ -553,7 +553,7 @@ public sealed class LauncherUpdater
             if (!string.IsNullOrWhiteSpace(directory))
                 Directory.CreateDirectory(directory);
 
-            await using var stream = File.Create(cachePath);
+            using var stream = File.Create(cachePath);
             await JsonSerializer.SerializeAsync(stream, cache, cancellationToken: cancellationToken);
         }
         catch

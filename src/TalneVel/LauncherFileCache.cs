@@ -2,6 +2,7 @@ namespace TalneVel;
 
 public sealed class LauncherFileCache
 {
+    public int SchemaVersion { get; set; } = 1;
     public Dictionary<string, LauncherFileCacheEntry> Files { get; set; }
         = new(StringComparer.OrdinalIgnoreCase);
 }

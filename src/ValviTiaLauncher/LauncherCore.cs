@@ -74,7 +74,7 @@ public sealed class LauncherCore
         return LoginAndLaunch(login, password, host, port, 0, headless: true) ? 0 : 1;
     }
 
-    public bool LoginAndLaunch(string login, string password, string host, int port, int worldIndex, bool headless = false)
+    public bool LoginAndLaunch(string login, string password, string host, int port, int worldIndex = 0, bool headless = false)
     {
         if (!IsLocalTest && (host != "203.0.113.10" || port != 22101))
             throw new InvalidOperationException("X3 login endpoint mismatch.");

@@ -639,7 +639,7 @@ public sealed class LauncherSelfUpdater
         response.EnsureSuccessStatusCode();
         if (response.Content.Headers.ContentLength > maxBytes)
             throw new InvalidOperationException("Launcher update metadata is too large.");
-        await using var remote = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var remote = await response.Content.ReadAsStreamAsync(cancellationToken);
         using var local = new MemoryStream();
         var buffer = new byte[4096];
         while (true)
@@ -684,8 +684,8 @@ public sealed class LauncherSelfUpdater
         if (!serverResumed) existing = 0;
 
         var received = existing;
-        await using (var remote = await response.Content.ReadAsStreamAsync(cancellationToken))
-        await using (var local = new FileStream(partialPath, serverResumed ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, BufferBytes, FileOptions.SequentialScan | FileOptions.Asynchronous))
+        using (var remote = await response.Content.ReadAsStreamAsync(cancellationToken))
+        using (var local = new FileStream(partialPath, serverResumed ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, BufferBytes, FileOptions.SequentialScan | FileOptions.Asynchronous))
         {
             var buffer = new byte[BufferBytes];
             while (true)
@@ -741,7 +741,7 @@ public sealed class LauncherSelfUpdater
 
     private static async Task<string> Sha256FileAsync(string path, CancellationToken cancellationToken)
     {
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferBytes, FileOptions.SequentialScan | FileOptions.Asynchronous);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferBytes, FileOptions.SequentialScan | FileOptions.Asynchronous);
         return Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken)).ToLowerInvariant();
     }
 

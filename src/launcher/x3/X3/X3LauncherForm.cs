@@ -33,7 +33,7 @@ public sealed class X3LauncherForm : Form
         if(locale!=null) preferences.Language=locale;
         AutoScaleMode=AutoScaleMode.None; FormBorderStyle=FormBorderStyle.None; DoubleBuffered=true;
         BackColor=X3Art.Ink; Text="RF Omega Protocol · ×3"; StartPosition=FormStartPosition.CenterScreen;
-        ClientSize=LauncherWindowLayout.Fit(Screen.FromPoint(Cursor.Position).WorkingArea.Size,DeviceDpi,DesignSize,false,preferences.CompactLauncher); MinimumSize=Size.Empty;
+        ClientSize=LauncherWindowLayout.Fit(Screen.FromPoint(Cursor.Position).WorkingArea.Size,this.Dpi(),DesignSize,false,preferences.CompactLauncher); MinimumSize=Size.Empty;
         using(var s=GetType().Assembly.GetManifestResourceStream("launcher_background.png")) if(s!=null) using(var img=Image.FromStream(s)) background=new Bitmap(img);
         using(var s=GetType().Assembly.GetManifestResourceStream("launcher_logo.png")) if(s!=null) using(var img=Image.FromStream(s)) { logo=new Bitmap(img); logoSource=ContentBounds((Bitmap)logo); }
         BuildControls();

@@ -1,0 +1,6 @@
+namespace TalneVel;
+
+static class LauncherSoftwareDownload
+{
+    internal static int NetworkRetryLimitFor(CancellationToken token) => 3;
+}

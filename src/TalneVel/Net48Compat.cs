@@ -1,0 +1,42 @@
+using System.Formats.Asn1;
+using System.Security.Cryptography;
+
+namespace TalneVel;
+
+// Members the launcher calls that net48 under Mono lacks or answers differently.
+static class Net48Compat
+{
+    extension(Environment)
+    {
+        // The launcher's own .exe, as on Windows; the polyfilled value names the mono runtime.
+        public static string? ProcessPath => typeof(LauncherCore).Assembly.Location;
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
+    }
+
+    extension(FolderBrowserDialog dialog)
+    {
+        // The dialog's title is not settable on net48; the description is shown in it.
+        public bool UseDescriptionForTitle { get => false; set { } }
+    }
+
+    // Imports a SubjectPublicKeyInfo PEM holding an RSA key.
+    public static void ImportFromPem(this RSA rsa, string pem)
+    {
+        var body = string.Concat(pem.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("-----")));
+        var info = new AsnReader(Convert.FromBase64String(body), AsnEncodingRules.DER).ReadSequence();
+        info.ReadSequence();
+        var key = new AsnReader(info.ReadBitString(out _), AsnEncodingRules.DER).ReadSequence();
+        rsa.ImportParameters(new RSAParameters
+        {
+            Modulus = key.ReadIntegerBytes().ToArray().SkipWhile(b => b == 0).ToArray(),
+            Exponent = key.ReadIntegerBytes().ToArray()
+        });
+    }
+
+    // Control.DeviceDpi compiles against net48 but is missing from Mono at run time.
+    internal static int Dpi(this Control control)
+    {
+        using var graphics = control.CreateGraphics();
+        return (int)graphics.DpiX;
+    }
+}
