@@ -1,7 +1,10 @@
 namespace TalneVel;
 
+// The client's .omega-security-manifest.json: the X3 release's files, the launcher among them.
 sealed class OmegaSecurityManifest
 {
+    public string Edition { get; set; } = "";
+    public string Version { get; set; } = "";
     public List<OmegaSecurityFile> Files { get; set; } = [];
 }
 
