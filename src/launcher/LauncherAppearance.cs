@@ -177,7 +177,7 @@ internal static class LauncherAppearance
     private static void CleanTransaction(string root, string transaction)
     {
         string expected = Path.GetFullPath(Path.Combine(root, ".omega-appearance-transaction"));
-        if (Path.GetFullPath(transaction) != expected || !expected.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+        if (Path.GetFullPath(transaction) != expected || !expected.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new IOException("Invalid appearance transaction directory.");
         if (Directory.Exists(transaction))
         {
