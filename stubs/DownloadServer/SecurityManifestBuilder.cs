@@ -9,12 +9,13 @@ public static class SecurityManifestBuilder
 {
     public const string FileName = ".omega-security-manifest.json";
 
-    // Writes clientDir/.omega-security-manifest.json listing every file below clientDir and the launcher.
-    public static string Write(string clientDir, string launcherExe, string version)
+    // Writes clientDir/.omega-security-manifest.json listing every file below clientDir (or those include accepts) and the launcher.
+    public static string Write(string clientDir, string launcherExe, string version, Func<string, bool>? include = null)
     {
         var files = Directory.EnumerateFiles(clientDir, "*", SearchOption.AllDirectories)
             .Select(path => Entry(path, Relative(clientDir, path), "client"))
             .Where(entry => entry.Path != FileName && !entry.Path.StartsWith(".launcher-", StringComparison.Ordinal))
+            .Where(entry => include?.Invoke(entry.Path) ?? true)
             .Append(Entry(launcherExe, "RF Omega Protocol Launcher.exe", "launcher"))
             .ToList();
         var path = Path.Combine(clientDir, FileName);
