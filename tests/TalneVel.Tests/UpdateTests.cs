@@ -236,4 +236,14 @@ public class UpdateTests : IDisposable
         Environment.SetEnvironmentVariable("OMEGA_LOCAL_TEST", "1");
         Assert.Equal(Path.Combine(root, "Game"), new LauncherCore(root).ClientDir);
     }
+
+    [Fact]
+    public void OnlyAPlainlyX3ClientIsAdopted()
+    {
+        var x3 = Dir("x3", ("MiniLauncher.ini", "[Server]\nLogginAddress=203.0.113.10:22101\n[Update]\nManifestUrl=https://downloads.game-portal.example/x3/launcher/direct/manifest.json\n"));
+        var other = Dir("other", ("MiniLauncher.ini", "[Server]\nLogginAddress=198.51.100.7:22101\n"), ("RF_Onlinine_Client/RF_Online.bin", "game"));
+        X3Install.AdoptLegacyRoot(x3);
+        X3Install.AdoptLegacyRoot(other);
+        Assert.Equal((true, false), (X3Install.IsOwnedRoot(x3), X3Install.IsOwnedRoot(other)));
+    }
 }
