@@ -33,6 +33,19 @@ static class Net48Compat
         });
     }
 
+    // libgdiplus fails a narrow gradient fill on an X11 window (and a window whose first paint fails is never
+    // shown): under Mono the progress fill takes the gradient's first colour.
+    internal static void FillGradientPath(this Graphics graphics, System.Drawing.Drawing2D.LinearGradientBrush brush, System.Drawing.Drawing2D.GraphicsPath path)
+    {
+        if (Type.GetType("Mono.Runtime") is null)
+        {
+            graphics.FillPath(brush, path);
+            return;
+        }
+        using var solid = new SolidBrush(brush.LinearColors[0]);
+        graphics.FillPath(solid, path);
+    }
+
     // Control.DeviceDpi compiles against net48 but is missing from Mono at run time.
     internal static int Dpi(this Control control)
     {

@@ -208,7 +208,7 @@ public sealed class X3LauncherForm : Form
         X3Art.Text(g,T(statusKey)+(progressDetail.Length>0?" · "+progressDetail:""),new RectangleF(109,742,978,28),20);X3Art.Text(g,progressFile,new RectangleF(109,771,978,22),15);
         using(var track=X3Art.Round(new RectangleF(51,801,1039,12),6))using(var rail=new SolidBrush(Color.FromArgb(42,45,39)))g.FillPath(rail,track);
         float width=(float)(Math.Clamp(progress,0,1)*1039); if(width>12)using(var fill=X3Art.Round(new RectangleF(51,801,width,12),6))using(var gradient=new LinearGradientBrush(new Rectangle(51,801,1040,13),Color.FromArgb(255,215,71),Color.FromArgb(243,166,23),90))
-        {g.FillPath(gradient,fill);using(var edge=new Pen(Color.FromArgb(255,222,113)))g.DrawPath(edge,fill);}
+        {g.FillGradientPath(gradient,fill);using(var edge=new Pen(Color.FromArgb(255,222,113)))g.DrawPath(edge,fill);}
         X3Art.Text(g,"RF Omega Protocol · ×3",new RectangleF(48,896,800,38),17,Color.FromArgb(121,152,177));
         if(modal){ using var dim=new SolidBrush(Color.FromArgb(160,0,0,0)); g.FillRectangle(dim,0,0,1670,940); }
         }
