@@ -33,6 +33,16 @@ static class Net48Compat
         });
     }
 
+    // Process.MainModule names the mono runtime for a managed program Mono runs (the game stand-in, the
+    // launcher); its image, as Windows names it, is then the first non-option argument of its command line.
+    internal static string ImagePath(this System.Diagnostics.Process process)
+    {
+        var path = process.MainModule?.FileName ?? "";
+        var commandLine = $"/proc/{process.Id}/cmdline";
+        if (!Path.GetFileName(path).StartsWith("mono", StringComparison.Ordinal) || !File.Exists(commandLine)) return path;
+        return File.ReadAllText(commandLine).Split('\0').Skip(1).FirstOrDefault(arg => arg.Length > 0 && !arg.StartsWith("-")) ?? path;
+    }
+
     // Control.DeviceDpi compiles against net48 but is missing from Mono at run time.
     internal static int Dpi(this Control control)
     {

@@ -215,7 +215,7 @@ public sealed class LauncherCore
         {
             try
             {
-                var fileName = process.MainModule?.FileName ?? "";
+                var fileName = process.ImagePath();
                 var samePath = fileName.Length > 0 &&
                     LegacyClientDirectory.Normalize(fileName).Equals(expectedPath, StringComparison.OrdinalIgnoreCase);
                 var sameImage = fileName.Length > 0 && IsUnderClientRoot(fileName) &&

@@ -67,10 +67,3 @@ public sealed class IniDocument
     private static bool IsSection(string line, string section) =>
         line.Trim().Equals("[" + section + "]", StringComparison.OrdinalIgnoreCase);
 }
-
-public sealed class LoadConfigData
-{
-    public LoadConfigData(string launcherIni, string settingsIni) { }
-    public bool IsExist() => false;
-    public void Load() { }
-}
