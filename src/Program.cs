@@ -7,14 +7,17 @@ static class Program
     [STAThread]
     static int Main(string[] args)
     {
-        Application.EnableVisualStyles();
-        Application.SetCompatibleTextRenderingDefault(false);
-        if (args.Length == 3 && args[0] == "--apply-self-update")
+        var option = args.Length > 0 ? args[0] : "";
+        if (option != "--headless")
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+        }
+        if (args.Length == 3 && option == "--apply-self-update")
         {
             Application.Run(new LauncherUpdateWindow(args[1], int.Parse(args[2])));
             return Environment.ExitCode;
         }
-        var option = args.Length > 0 ? args[0] : "";
         var index = Array.IndexOf(args, "--locale");
         var locale = index >= 0 && index + 1 < args.Length ? args[index + 1].ToUpperInvariant() : null;
         var mini = args.Contains("--mini");
