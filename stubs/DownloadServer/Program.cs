@@ -1,21 +1,12 @@
 // The download server's replacement, as a console program:
 //   mono DownloadServer.exe CLIENT_DIR PORT [LAUNCHER_EXE]
 // serves CLIENT_DIR on 127.0.0.1:PORT (see DownloadServer.cs), prints its URLs and runs until killed.
-// Started as a launcher release with --apply-self-update TARGET PID (the self-updater's hand-over, in
-// tests), it only writes those arguments to <its own path>.args and exits.
-using System.Reflection;
-
 namespace OmegaStubs;
 
 static class Program
 {
     static int Main(string[] args)
     {
-        if (args.Length == 3 && args[0] == "--apply-self-update")
-        {
-            File.WriteAllLines(Assembly.GetEntryAssembly()!.Location + ".args", args);
-            return 0;
-        }
         if (args.Length is < 2 or > 3 || !Directory.Exists(args[0]) || !int.TryParse(args[1], out var port))
         {
             Console.Error.WriteLine("usage: mono DownloadServer.exe CLIENT_DIR PORT [LAUNCHER_EXE]");

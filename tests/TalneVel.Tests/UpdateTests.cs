@@ -123,17 +123,21 @@ public class UpdateTests : IDisposable
     public async Task SelfUpdateStartsAnotherBuildWithItsTarget()
     {
         var other = Path.Combine(Dir("release"), "other.exe");
-        File.Copy(typeof(DownloadServer).Assembly.Location, other);
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RF_Online.exe"), other);
         var server = ServeClient(other);
         var core = new LauncherCore(Dir("start"));
         X3Install.SelectRoot(core, Path.Combine(temp, "install"));
-        Assert.True(await new LauncherSelfUpdater().CheckAndStartAsync(server.LauncherManifestUrl, Launcher, default, null, core.LauncherDir, core.ClientDir));
-        var updates = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RF Omega Protocol", "Updates", "X3");
+        Environment.SetEnvironmentVariable("RF_ONLINE_SECONDS", "0");
+        try
+        {
+            Assert.True(await new LauncherSelfUpdater().CheckAndStartAsync(server.LauncherManifestUrl, Launcher, default, null, core.LauncherDir, core.ClientDir));
+        }
+        finally { Environment.SetEnvironmentVariable("RF_ONLINE_SECONDS", null); }
+        var started = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RF Omega Protocol", "Updates", "X3", "RF_Online.started.txt");
         var watch = Stopwatch.StartNew();
-        while (Directory.GetFiles(updates, "*.args").Length == 0 && watch.Elapsed < TimeSpan.FromSeconds(20))
+        while (!File.Exists(started) && watch.Elapsed < TimeSpan.FromSeconds(20))
             await Task.Delay(100);
-        var args = File.ReadAllLines(Assert.Single(Directory.GetFiles(updates, "*.args")));
-        Assert.Equal(["--apply-self-update", Path.Combine(core.LauncherDir, "RF Omega Protocol Launcher.exe"), Process.GetCurrentProcess().Id.ToString()], args);
+        Assert.Equal(["arg=--apply-self-update", "arg=" + Path.Combine(core.LauncherDir, "RF Omega Protocol Launcher.exe"), "arg=" + Process.GetCurrentProcess().Id], File.ReadAllLines(started).Skip(2));
     }
 
     [Fact]
