@@ -56,6 +56,25 @@ static class Net48Compat
         return File.ReadAllText(commandLine).Split('\0').Skip(1).FirstOrDefault(arg => arg.Length > 0 && !arg.StartsWith("-")) ?? path;
     }
 
+    // Mono's DrawToBitmap leaves out child controls: draw them, bottom of the z-order first, as .NET does.
+    internal static void DrawChildrenTo(this Control parent, Bitmap target, Point at = default)
+    {
+        if (Type.GetType("Mono.Runtime") is null) return;
+        for (var i = parent.Controls.Count - 1; i >= 0; i--)
+        {
+            var child = parent.Controls[i];
+            if (child is ScrollBar || child.Width < 1 || child.Height < 1) continue;
+            var origin = new Point(at.X + child.Left, at.Y + child.Top);
+            using (var own = new Bitmap(child.Width, child.Height))
+            using (var graphics = Graphics.FromImage(target))
+            {
+                child.DrawToBitmap(own, new Rectangle(0, 0, child.Width, child.Height));
+                graphics.DrawImage(own, origin);
+            }
+            child.DrawChildrenTo(target, origin);
+        }
+    }
+
     // Control.DeviceDpi compiles against net48 but is missing from Mono at run time.
     internal static int Dpi(this Control control)
     {

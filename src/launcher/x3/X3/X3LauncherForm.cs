@@ -352,9 +352,7 @@ public sealed class X3LauncherForm : Form
         if(dialog.RequestVerify || (dialog.DialogResult==DialogResult.OK && dialog.AppearanceChanged))
             _=UpdateAsync(!dialog.RequestVerify && !dialog.RootChanged && dialog.AppearanceChanged);
     }
-    internal void RenderTo(string path) { using var bitmap=new Bitmap(ClientSize.Width,ClientSize.Height); DrawToBitmap(bitmap,ClientRectangle); if(Type.GetType("Mono.Runtime")!=null)DrawChildren(this,bitmap,Point.Empty); bitmap.Save(path); }
-    // Mono's DrawToBitmap leaves out child controls: draw them, bottom of the z-order first, as .NET does.
-    private static void DrawChildren(Control parent,Bitmap target,Point at) { for(var i=parent.Controls.Count-1;i>=0;i--){ var c=parent.Controls[i]; if(c is ScrollBar||c.Width<1||c.Height<1)continue; var origin=new Point(at.X+c.Left,at.Y+c.Top); using(var own=new Bitmap(c.Width,c.Height)){ c.DrawToBitmap(own,new Rectangle(0,0,c.Width,c.Height)); using var g=Graphics.FromImage(target); g.DrawImage(own,origin); } DrawChildren(c,target,origin); } }
+    internal void RenderTo(string path) { using var bitmap=new Bitmap(ClientSize.Width,ClientSize.Height); DrawToBitmap(bitmap,ClientRectangle); this.DrawChildrenTo(bitmap); bitmap.Save(path); }
     private static Rectangle ContentBounds(Bitmap image)
     {
         int left=image.Width,top=image.Height,right=0,bottom=0;
