@@ -173,4 +173,29 @@ public class WindowTests
             Assert.False(File.Exists(X3Preferences.FilePath) || File.Exists(core.SettingsPath));
         }, client: true);
     }
+
+    [Fact]
+    public void PressOnTheTitleStripLeavesTheWindowOpen()
+    {
+        WithCore(core =>
+        {
+            using var form = new X3LauncherForm(core);
+            var press = typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+            press.Invoke(form, [new MouseEventArgs(MouseButtons.Left, 1, 200, 10, 0)]);
+            Assert.False(form.IsDisposed);
+        });
+    }
+
+    [Fact]
+    public void WindowThatOwnedAMessageBoxDisposesCleanly()
+    {
+        WithCore(core =>
+        {
+            var form = new X3LauncherForm(core);
+            form.Show();
+            new Form { Owner = form }.Show();
+            form.Dispose();
+            Assert.True(form.IsDisposed);
+        });
+    }
 }

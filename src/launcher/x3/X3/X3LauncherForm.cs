@@ -40,7 +40,7 @@ public sealed class X3LauncherForm : Form
         login.Text=preferences.RememberLogin?preferences.Login:""; remember.Checked=preferences.RememberLogin; rememberPassword.Checked=preferences.RememberLogin&&preferences.RememberPassword;
         if(!preview&&rememberPassword.Checked) password.Text=RememberedPassword.Read(PasswordPath,"x3",login.Text); loadingPreferences=false;
         core.StatusChanged+=OnCoreStatus; statusTimer.Tick+=async(_,_)=>await RefreshStatusAsync(); Resize+=(_,_)=>ApplyLayout();
-        MouseDown+=(_,e)=>{ if(e.Button==MouseButtons.Left&&e.Y<62*ScaleFactor){ReleaseCapture();SendMessage(Handle,0xA1,2,0);} };
+        MouseDown+=(_,e)=>{ if(e.Button==MouseButtons.Left&&e.Y<62*ScaleFactor&&Type.GetType("Mono.Runtime") is null){ReleaseCapture();SendMessage(Handle,0xA1,2,0);} };
         FormClosing+=(_,e)=>{ if(busy) { e.Cancel=true; MessageBox.Show(this,T("busy"),Text); } else if(!preview){ SaveCredentials(); SavePreferences(); } };
         ApplyLanguage(); ApplyLayout(); if(preview){ready=true;statusKey="ready";progress=1;}
     }
@@ -363,5 +363,5 @@ public sealed class X3LauncherForm : Form
         }
         return Rectangle.FromLTRB(left,top,right+1,bottom+1);
     }
-    protected override void Dispose(bool disposing){if(disposing&&!IsDisposed){languageMenu?.Dispose();languageMenu=null;core.StatusChanged-=OnCoreStatus;statusTimer.Dispose();lifetime.Cancel();lifetime.Dispose();background?.Dispose();logo?.Dispose();foreach(var f in ownedFonts.Values)f.Dispose();ownedFonts.Clear();}base.Dispose(disposing);}
+    protected override void Dispose(bool disposing){var owning=disposing&&!IsDisposed;if(owning){languageMenu?.Dispose();languageMenu=null;core.StatusChanged-=OnCoreStatus;statusTimer.Dispose();lifetime.Cancel();lifetime.Dispose();background?.Dispose();logo?.Dispose();}base.Dispose(disposing);if(owning){foreach(var f in ownedFonts.Values)f.Dispose();ownedFonts.Clear();}}
 }

@@ -188,7 +188,7 @@ sealed class X3SettingsForm : Form
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) { foreach (var font in ownedFonts.Values) font.Dispose(); ownedFonts.Clear(); }
         base.Dispose(disposing);
+        if (disposing) { foreach (var font in ownedFonts.Values) font.Dispose(); ownedFonts.Clear(); }
     }
 }
