@@ -56,6 +56,18 @@ static class Net48Compat
         return File.ReadAllText(commandLine).Split('\0').Skip(1).FirstOrDefault(arg => arg.Length > 0 && !arg.StartsWith("-")) ?? path;
     }
 
+    // Under Mono, WaitForExit(int) on a process that is not this one's child returns false at once; HasExited answers.
+    internal static bool WaitForExitPolled(this System.Diagnostics.Process process, int milliseconds)
+    {
+        var timer = System.Diagnostics.Stopwatch.StartNew();
+        while (!process.HasExited)
+        {
+            if (timer.ElapsedMilliseconds >= milliseconds) return false;
+            Thread.Sleep(100);
+        }
+        return true;
+    }
+
     // Mono's DrawToBitmap leaves out child controls: draw them, bottom of the z-order first, as .NET does.
     internal static void DrawChildrenTo(this Control parent, Bitmap target, Point at = default)
     {

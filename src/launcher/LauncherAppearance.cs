@@ -99,7 +99,7 @@ internal static class LauncherAppearance
                     bool known = process.ProcessName.Equals("RF_Online", StringComparison.OrdinalIgnoreCase) ||
                         process.ProcessName.Equals("RF_Online.bin", StringComparison.OrdinalIgnoreCase);
                     string? path;
-                    try { path = process.MainModule == null ? "" : LegacyClientDirectory.Normalize(process.MainModule.FileName); }
+                    try { path = process.ImagePath() is { Length: > 0 } image ? LegacyClientDirectory.Normalize(image) : ""; }
                     catch (System.ComponentModel.Win32Exception) when (known)
                     {
                         /* Elevated clients can exist without an inspectable executable path. */

@@ -170,7 +170,7 @@ public sealed class LauncherSelfUpdater
             try
             {
                 using var parent = Process.GetProcessById(parentProcessId);
-                if (!parent.WaitForExit(30_000))
+                if (!parent.WaitForExitPolled(30_000))
                     throw new IOException("Закройте предыдущее окно лаунчера и повторите запуск.");
             }
             catch (ArgumentException)

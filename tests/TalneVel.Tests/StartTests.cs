@@ -6,9 +6,9 @@ namespace TalneVel.Tests;
 
 public class StartTests
 {
-    private static (int Code, string Output) Start(params string[] args)
+    private static (int Code, string Output) Start(string launcher, params string[] args)
     {
-        var start = new ProcessStartInfo("mono", string.Join(" ", new[] { typeof(LauncherCore).Assembly.Location }.Concat(args).Select(a => "\"" + a + "\"")))
+        var start = new ProcessStartInfo("mono", string.Join(" ", new[] { launcher }.Concat(args).Select(a => "\"" + a + "\"")))
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
         };
@@ -23,16 +23,20 @@ public class StartTests
     [Fact]
     public void PreviewAndHeadlessStartsRunThroughTheProgram()
     {
-        var png = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+        // A self-update stages and starts the launcher's .exe alone: the preview runs such a copy.
+        var alone = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        var png = alone + ".png";
+        Directory.CreateDirectory(alone);
+        File.Copy(typeof(LauncherCore).Assembly.Location, Path.Combine(alone, "RF Omega Protocol Launcher.exe"));
         try
         {
-            var preview = Start("--preview", png, "--locale", "EN", "--mini");
+            var preview = Start(Path.Combine(alone, "RF Omega Protocol Launcher.exe"), "--preview", png, "--locale", "EN", "--mini");
             Assert.True(preview.Code == 0, preview.Output);
             using (var image = Image.FromFile(png)) Assert.True(image.Width > 0 && image.Width < image.Height * 2);
         }
-        finally { File.Delete(png); }
+        finally { File.Delete(png); Directory.Delete(alone, true); }
 
-        var headless = Start("--headless", "player1", "secret1", "127.0.0.1", "1");
+        var headless = Start(typeof(LauncherCore).Assembly.Location, "--headless", "player1", "secret1", "127.0.0.1", "1");
         Assert.Equal(1, headless.Code);
         Assert.Contains("Клиент игры не установлен или не обновлен.", headless.Output);
     }

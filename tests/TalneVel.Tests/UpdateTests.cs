@@ -120,6 +120,23 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
+    public async Task AppearanceSwitchIsRefusedWhileTheGameRuns()
+    {
+        var server = Serve(Dir("served", ("SpriteImage/ru-ru/main.spr", "omega"), ("variants/standard/SpriteImage/ru-ru/main.spr", "standard")), Launcher);
+        var client = Path.Combine(temp, "client");
+        await Update(client, server);
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RF_Online.exe"), Path.Combine(client, "RF_Online.bin"));
+        using var game = Process.Start(new ProcessStartInfo(Path.Combine(client, "RF_Online.bin")) { WorkingDirectory = client, UseShellExecute = false })!;
+        try
+        {
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Update(client, server, "standard", appearanceOnly: true));
+            Assert.Equal(X3Text.Get("closeGame", "RU"), error.Message);
+            Assert.Equal("omega", File.ReadAllText(Path.Combine(client, "SpriteImage/ru-ru/main.spr")));
+        }
+        finally { game.Kill(); }
+    }
+
+    [Fact]
     public async Task SelfUpdateStartsAnotherBuildWithItsTarget()
     {
         var other = Path.Combine(Dir("release"), "other.exe");
