@@ -26,11 +26,12 @@ public class StartTests
         // A self-update stages and starts the launcher's .exe alone: the preview runs such a copy.
         var alone = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         var png = alone + ".png";
+        var launcher = Path.Combine(alone, "RF Omega Protocol Launcher.exe");
         Directory.CreateDirectory(alone);
-        File.Copy(typeof(LauncherCore).Assembly.Location, Path.Combine(alone, "RF Omega Protocol Launcher.exe"));
+        File.Copy(typeof(LauncherCore).Assembly.Location, launcher);
         try
         {
-            var preview = Start(Path.Combine(alone, "RF Omega Protocol Launcher.exe"), "--preview", png, "--locale", "EN", "--mini");
+            var preview = Start(launcher, "--preview", png, "--locale", "EN", "--mini");
             Assert.True(preview.Code == 0, preview.Output);
             using (var image = Image.FromFile(png)) Assert.True(image.Width > 0 && image.Width < image.Height * 2);
         }
