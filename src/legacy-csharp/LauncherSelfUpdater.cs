@@ -460,6 +460,7 @@ public sealed class LauncherSelfUpdater
         var launcherPending = targetPath + ".pending";
         var manifestPending = manifestPath + ".pending";
         var signaturePending = signaturePath + ".pending";
+        var launcherReplaced = false;
         try
         {
             File.Copy(sourcePath, launcherPending, true);
@@ -470,12 +471,13 @@ public sealed class LauncherSelfUpdater
             if (hadLauncher)
                 File.SetAttributes(targetPath, FileAttributes.Normal);
             MoveWithRetry(launcherPending, targetPath, TimeSpan.FromSeconds(45));
+            launcherReplaced = true;
             File.Move(manifestPending, manifestPath, true);
             File.Move(signaturePending, signaturePath, true);
         }
         catch
         {
-            RestoreFile(targetPath, launcherBackup, hadLauncher);
+            if (launcherReplaced) RestoreFile(targetPath, launcherBackup, hadLauncher);
             RestoreFile(manifestPath, manifestBackup, hadManifest);
             RestoreFile(signaturePath, signatureBackup, hadSignature);
             DeleteIfExists(launcherPending);

@@ -28,7 +28,7 @@ namespace TalneVel
                 servers = new[] { new { id = "x3", state = "online", playersOnline = players, reportedAt = reported } }
             }));
             var result = Parse(normalized.RootElement, responseDate, cacheAge);
-            return result.State == "online" && !availability.GetBoolean()
+            return !availability.GetBoolean()
                 ? result with { State = "offline", PlayersOnline = null, Reason = "offline" }
                 : result;
         }
