@@ -78,17 +78,15 @@ public sealed class LauncherCore
     {
         if (!IsLocalTest && (host != "203.0.113.10" || port != 22101))
             throw new InvalidOperationException("X3 login endpoint mismatch.");
-        var normalizedLogin = login;
-        var normalizedPassword = password;
         using var attempt = new LoginAttemptState<Default_Set>();
         var operation = DiagnosticOperation.Login;
         try
         {
             var activeClients = CountRunningGameClients();
-            if (!CanLaunchAdditionalClient(activeClients, normalizedLogin))
+            if (!CanLaunchAdditionalClient(activeClients, login))
             {
                 OmegaDiagnosticJournal.Record(DiagnosticOperation.LoginLimit);
-                SetStatus(string.Format("Достигнут лимит одновременных окон: {0}.", X3WindowPolicy.LimitFor(normalizedLogin)));
+                SetStatus(string.Format("Достигнут лимит одновременных окон: {0}.", X3WindowPolicy.LimitFor(login)));
                 return false;
             }
 
@@ -99,7 +97,7 @@ public sealed class LauncherCore
                 return false;
             }
 
-            if (!ValidateLogin(normalizedLogin) || !ValidatePassword(normalizedPassword))
+            if (!ValidateLogin(login) || !ValidatePassword(password))
             {
                 OmegaDiagnosticJournal.Record(DiagnosticOperation.LoginValidation);
                 SetStatus("Логин и пароль должны быть 6-12 символов: латиница, цифры или _.");
@@ -111,7 +109,7 @@ public sealed class LauncherCore
             LoadConfig();
             SetStatus("Проверяю целостность клиента и серверную аттестацию.");
             operation = DiagnosticOperation.ClientIntegrity;
-            var verification = OmegaLaunchGuard.VerifyAndAttest(clientDir, normalizedLogin, host, port + 1);
+            var verification = OmegaLaunchGuard.VerifyAndAttest(clientDir, login, host, port + 1);
             LogDiagnostic($"SECURITY_ATTESTED manifest={verification.ManifestVersion} root={verification.ClientRootSha256} signals={verification.Signals.Count}");
             operation = DiagnosticOperation.Login;
 
@@ -137,7 +135,7 @@ public sealed class LauncherCore
             }
 
             SetStatus("Отправляю логин.");
-            client.DoLogin(normalizedLogin, normalizedPassword);
+            client.DoLogin(login, password);
             if (!attempt.WaitSession(TimeSpan.FromSeconds(30)))
             {
                 OmegaDiagnosticJournal.Record(DiagnosticOperation.LoginSession);

@@ -344,7 +344,7 @@ public sealed class LauncherSelfUpdater
         if (!File.Exists(Path.Combine(launcherDirectory, ".omega-server-x3")))
             return null;
         var candidates = new List<string>();
-        static void Add(string candidate, ref List<string> list, string launcherDirectory)
+        static void Add(string candidate, List<string> list, string launcherDirectory)
         {
             if (string.IsNullOrWhiteSpace(candidate))
                 return;
@@ -378,18 +378,18 @@ public sealed class LauncherSelfUpdater
             var config = new IniDocument(configPath);
             var binaryPath = config.Read("ClientSetting", "ClientBinaryPath", "");
             if (!string.IsNullOrWhiteSpace(binaryPath))
-                Add(Path.GetDirectoryName(LegacyClientDirectory.Normalize(Path.Combine(launcherDirectory, binaryPath)))!, ref candidates, launcherDirectory);
+                Add(Path.GetDirectoryName(LegacyClientDirectory.Normalize(Path.Combine(launcherDirectory, binaryPath)))!, candidates, launcherDirectory);
             var working = config.Read("ClientSetting", "ClientWorkingDirectory", "");
             if (!string.IsNullOrWhiteSpace(working))
-                Add(Path.Combine(launcherDirectory, working), ref candidates, launcherDirectory);
+                Add(Path.Combine(launcherDirectory, working), candidates, launcherDirectory);
         }
-        Add(launcherDirectory, ref candidates, launcherDirectory);
-        Add(Path.Combine(launcherDirectory, "RF_Onlinine_Client"), ref candidates, launcherDirectory);
-        Add(Path.Combine(launcherDirectory, "Client"), ref candidates, launcherDirectory);
+        Add(launcherDirectory, candidates, launcherDirectory);
+        Add(Path.Combine(launcherDirectory, "RF_Onlinine_Client"), candidates, launcherDirectory);
+        Add(Path.Combine(launcherDirectory, "Client"), candidates, launcherDirectory);
         if (candidates.Count == 0)
         {
             foreach (var directory in Directory.EnumerateDirectories(launcherDirectory))
-                Add(directory, ref candidates, launcherDirectory);
+                Add(directory, candidates, launcherDirectory);
         }
         if (candidates.Count == 0)
             return null;

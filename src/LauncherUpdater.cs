@@ -60,7 +60,6 @@ public sealed class LauncherUpdater
         if (manifest.Files.Count > MaxManifestFiles)
             throw new InvalidOperationException("Update manifest contains too many files.");
         var appearance = LauncherAppearance.Select(manifest, interfaceStyle, graphicsPackage, clientDir);
-        Uri baseUri = manifestUri;
         var baseFiles = manifest.Files
             .Where(f => !appearanceOnly &&
                         !LauncherAppearance.SharedItemResource(f.Path) &&
@@ -77,8 +76,8 @@ public sealed class LauncherUpdater
         foreach (var file in manifest.Files)
         {
             ValidateManifestFile(file);
-            var fileUri = new Uri(baseUri, file.Url);
-            EnsureSameOrigin(baseUri, fileUri);
+            var fileUri = new Uri(manifestUri, file.Url);
+            EnsureSameOrigin(manifestUri, fileUri);
             X3DownloadTransport.Validate(fileUri);
             if (!seenPaths.Add(file.Path.Replace('\\', '/')))
                 throw new InvalidOperationException("Update manifest contains a duplicate path: " + file.Path);
@@ -87,8 +86,8 @@ public sealed class LauncherUpdater
             if (!file.Remove)
             {
                 ValidateManifestFile(file);
-                var fileUri = new Uri(baseUri, file.Url);
-                EnsureSameOrigin(baseUri, fileUri);
+                var fileUri = new Uri(manifestUri, file.Url);
+                EnsureSameOrigin(manifestUri, fileUri);
                 X3DownloadTransport.Validate(fileUri);
             }
         long lastProgressTick = 0;
@@ -112,8 +111,8 @@ public sealed class LauncherUpdater
             string relativePath = file.Path.Replace('\\', '/');
             bool forceRehash = CriticalRevalidationPaths.Contains(relativePath);
             string localPath = ResolveSafeLocalPath(clientDir, file.Path);
-            var fileUri = new Uri(baseUri, file.Url);
-            EnsureSameOrigin(baseUri, fileUri);
+            var fileUri = new Uri(manifestUri, file.Url);
+            EnsureSameOrigin(manifestUri, fileUri);
             Report(meter.Report(
                 file, "Checking", 0, file.Size, false));
             if (!await LocalFileMatchesAsync(
@@ -149,7 +148,7 @@ public sealed class LauncherUpdater
             clientDir,
             appearance,
             async (file, destination) => await DownloadFileAsync(
-                new Uri(baseUri, file.Url),
+                new Uri(manifestUri, file.Url),
                 destination,
                 file,
                 cancellationToken,

@@ -90,7 +90,7 @@ public sealed class X3LauncherForm : Form
             Font current;ownedFonts.TryGetValue(item.c,out current!);
             var next=new Font("Segoe UI",Math.Max(8,(preferences.CompactLauncher?(item.c==play?28:18):item.size)*f),item.c==play?FontStyle.Bold:FontStyle.Regular,GraphicsUnit.Pixel);
             if(current!=null&&current.Equals(next))next.Dispose();else {item.c.Font=next;ownedFonts[item.c]=next;current?.Dispose();}
-            if(item.c is X3Button bb) bb.UiScale=f;
+            if(item.c is X3Button button) button.UiScale=f;
         }
         ResumeLayout();Invalidate();
     }
@@ -139,8 +139,7 @@ public sealed class X3LauncherForm : Form
             languageMenu=new ContextMenuStrip{BackColor=X3Art.Ink,ForeColor=X3Art.Ice};
             foreach(var value in new[]{"RU","EN","ZH"})
             {
-                var captured=value;
-                languageMenu.Items.Add(value=="ZH"?"ZH · 启动器语言":value,null,(_,_)=>SelectLanguage(captured));
+                languageMenu.Items.Add(value=="ZH"?"ZH · 启动器语言":value,null,(_,_)=>SelectLanguage(value));
             }
         }
         if(!languageMenu.Visible)languageMenu.Show(language,new Point(0,language.Height));
